@@ -1,7 +1,6 @@
 using System;
 using Torritix.Obviria.FrameworkCore;
 using Torritix.Obviria.UserSettings.Configuration;
-using Torritix.Obviria.UserSettings.Configuration.AppSettings;
 
 namespace Torritix.Obviria.ServiceShell.Configuration
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using Torritix.Obviria.Configuration;
 using Torritix.Obviria.FrameworkCore.Serialization;
 using Torritix.Obviria.FrameworkCore.Utility;
-using Torritix.Obviria.ServiceShell.Core.ProductionSupport;
 
 namespace Torritix.Obviria.ServiceShell.Configuration
 {

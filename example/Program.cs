@@ -1,0 +1,38 @@
+using System;
+using Torritix.Obviria.Configuration;
+using Torritix.Obviria.Configuration.Storage;
+using Torritix.Obviria.ServiceShell.Configuration;
+using Torritix.Obviria.Update;
+using Torritix.Obviria.UserSettings.Configuration;
+
+namespace Example
+{
+    /// <summary>
+    /// Uses the library the way the service does: configures it, then reads and writes settings.
+    /// </summary>
+    internal static class Program
+    {
+        private static void Main()
+        {
+            ConfigureConfiguration.Default();
+            ConfigManager.Configure(typeof(Settings), new XmlFileStorage("UserSettings.cfg"));
+
+            ServiceCfg.LastCheckTimestamp = DateTime.Now;
+            ServiceCfg.UpdateScheduler.CurrentUpdateState = AutoUpdateState.Scan;
+            ServiceCfg.UserNameTracking.AddUserName(Environment.UserDomainName + "\\" + Environment.UserName);
+            Console.WriteLine("Last check:           " + (DateTime)ServiceCfg.LastCheckTimestamp);
+            Console.WriteLine("Update state:         " + (AutoUpdateState)ServiceCfg.UpdateScheduler.CurrentUpdateState);
+            Console.WriteLine("Cache timeout:        " + (TimeSpan)ServiceCfg.Applicability.CacheTimeoutPeriod);
+            Console.WriteLine("User names:           " + string.Join(", ", (string[])ServiceCfg.UserNameTracking.UserNames));
+
+            var queue = ServiceCfg.UpdateScheduler.NotificationQueue;
+            queue.Add(new PendingNotification(new ApplicationInfo("Example", "1.0", true)));
+            ServiceCfg.UpdateScheduler.NotificationQueue = queue;
+            Console.WriteLine("Queued notifications: " + ServiceCfg.UpdateScheduler.NotificationQueue.Count);
+
+            Console.WriteLine("Demo mode:            " + ServiceCfg.DemoMode.IsEnabled);
+            Console.WriteLine("Precedence demo mode: " + ServiceCfg.PrecedenceDemoMode.IsEnabled);
+            Console.WriteLine("Event 1 blocked by user activity: " + ScheduledEventPolicy.IsBlockedByUserActivity(1));
+        }
+    }
+}

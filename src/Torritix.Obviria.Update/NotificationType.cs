@@ -1,0 +1,7 @@
+namespace Torritix.Obviria.Update
+{
+    public enum NotificationType
+    {
+        Critical
+    }
+}
