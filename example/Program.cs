@@ -16,6 +16,7 @@ namespace Example
         {
             ConfigureConfiguration.Default();
             ConfigManager.Configure(typeof(Settings), new XmlFileStorage("UserSettings.cfg"));
+            ClientInfo.Brand = BrandType.DU;
 
             ServiceCfg.LastCheckTimestamp = DateTime.Now;
             ServiceCfg.UpdateScheduler.CurrentUpdateState = AutoUpdateState.Scan;
@@ -33,6 +34,21 @@ namespace Example
             Console.WriteLine("Demo mode:            " + ServiceCfg.DemoMode.IsEnabled);
             Console.WriteLine("Precedence demo mode: " + ServiceCfg.PrecedenceDemoMode.IsEnabled);
             Console.WriteLine("Event 1 blocked by user activity: " + ScheduledEventPolicy.IsBlockedByUserActivity(1));
+
+            ApplicationInfo appInfo = ClientApplicationInfo.GetAppInfo();
+            Console.WriteLine("Application:          " + appInfo.Name + " " + appInfo.Version);
+            Console.WriteLine("Manufacturer:         " + SystemManufacturer.GetSystemManufacturer());
+            Console.WriteLine("Manufacturer (module): " + SystemManufacturer.GetSystemManufacturerViaService());
+            Console.WriteLine("OS version:           " + OperatingSystemInfo.GetOSVersion());
+            Console.WriteLine("OOBE quiet period:    " + SystemStartMode.QuietPeriodPostOOBE);
+            try
+            {
+                Console.WriteLine("Audit mode:           " + SystemStartMode.AuditMode);
+            }
+            catch (ArgumentException e)
+            {
+                Console.WriteLine("Audit mode:           " + e.Message);
+            }
         }
     }
 }

@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using System.Security.Principal;
 using Torritix.Obviria.Logger;
-using Torritix.Obviria.FrameworkCore.NT;
 using Torritix.Obviria.UserSettings.Configuration;
-using Torritix.Obviria.UserSettings.Configuration.RemoteNotification;
 using Torritix.Obviria.FrameworkCore;
 
 namespace Torritix.Obviria.ServiceShell.Configuration
