@@ -1,6 +1,9 @@
 using System;
+using System.IO;
 using Torritix.Obviria.Configuration;
 using Torritix.Obviria.Configuration.Storage;
+using Torritix.Obviria.FrameworkCore.Utility;
+using Torritix.Obviria.Logger;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.Update;
 using Torritix.Obviria.UserSettings.Configuration;
@@ -49,6 +52,15 @@ namespace Example
             {
                 Console.WriteLine("Audit mode:           " + e.Message);
             }
+
+            ILog logger = LogManager.GetLogger(typeof(Program));
+            var serviceFolder = new DirectoryInfo(FilePathUtility.UpdateServiceFullPath);
+            bool secured = SecureFileUtility.SecureDirectoryTree(serviceFolder, logger: logger);
+            SecureFileUtility.ReportSecureDirectoryTreeResults(logger, "service");
+            SecureFileUtility.SetExplicitSecurity(Path.Combine(serviceFolder.FullName, "Shared"), serviceFolder.FullName, logger: logger);
+            SecureFileUtility.EnsureClientLogFile(logger);
+            Console.WriteLine("Service folder:       " + serviceFolder.FullName + (secured ? " secured" : " not secured (see the log)"));
+            Console.WriteLine("Client log file:      " + (string)Settings.General.ClientLogPathName + " exists: " + File.Exists(Settings.General.ClientLogPathName));
         }
     }
 }

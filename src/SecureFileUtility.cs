@@ -246,8 +246,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
 
                 foreach (DirectoryInfo subDirInfo in dirInfo.EnumerateDirectories())
                 {
-                    // The message logs the parent's path, not the child's.
-                    if (logger != null) { logger.Info("Securing the sub-directory " + dirInfo.FullName); }
+                    if (logger != null) { logger.Info("Securing the sub-directory " + subDirInfo.FullName); }
                     // Children pass isRoot false, so they get no explicit rules of their own and
                     // no watcher. Any child failure makes the whole call return false.
                     hasFailure |= !SecureDirectoryTree(subDirInfo, false, takeOwnership, logger);
@@ -890,7 +889,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
             }
             catch (Exception ex)
             {
-                if (logger != null) logger.Error($"Failed in canonicalize DACL. Reason:{ex.Message},ex");
+                if (logger != null) logger.Error($"Failed in canonicalize DACL. Reason:{ex.Message}", ex);
                 return;
             }
 
