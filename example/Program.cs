@@ -41,7 +41,7 @@ namespace Example
             ApplicationInfo appInfo = ClientApplicationInfo.GetAppInfo();
             Console.WriteLine("Application:          " + appInfo.Name + " " + appInfo.Version);
             Console.WriteLine("Manufacturer:         " + SystemManufacturer.GetSystemManufacturer());
-            Console.WriteLine("Manufacturer (module): " + SystemManufacturer.GetSystemManufacturerViaService());
+            Console.WriteLine("Via the module:       " + SystemManufacturer.GetSystemManufacturerViaService());
             Console.WriteLine("OS version:           " + OperatingSystemInfo.GetOSVersion());
             Console.WriteLine("OOBE quiet period:    " + SystemStartMode.QuietPeriodPostOOBE);
             try

@@ -25,7 +25,7 @@ namespace Torritix.Obviria.Configuration
         }
 
         /// <summary>
-        /// Stores the value; a value marked as default, or @default true, removes the key.
+        /// Stores the value; a null value, a value marked as default, or @default true removes the key.
         /// </summary>
         public void Set<T>(ConfigValue<T> value, bool @default, [CallerMemberName] string args = null)
         {
