@@ -30,7 +30,7 @@ namespace Torritix.Obviria.Configuration
         public void Set<T>(ConfigValue<T> value, bool @default, [CallerMemberName] string args = null)
         {
             string section;
-            IConfigStorage storage = ConfigManager.FindStorage(_type, out section);
+            IConfigStorage storage = FindStorage(out section);
             if (storage == null)
             {
                 throw new InvalidOperationException("No configuration storage is configured for " + _type.FullName);
@@ -38,11 +38,11 @@ namespace Torritix.Obviria.Configuration
 
             if (@default || value.IsDefault || value.Value == null)
             {
-                storage.Remove(_section ?? section, args);
+                storage.Remove(section, args);
             }
             else
             {
-                storage.Write(_section ?? section, args, value.Value);
+                storage.Write(section, args, value.Value);
             }
         }
 
@@ -50,10 +50,17 @@ namespace Torritix.Obviria.Configuration
         {
             string section;
             object stored = null;
-            IConfigStorage storage = ConfigManager.FindStorage(_type, out section);
-            bool found = storage != null && storage.TryRead(_section ?? section, key, typeof(T), out stored) && stored != null;
+            IConfigStorage storage = FindStorage(out section);
+            bool found = storage != null && storage.TryRead(section, key, typeof(T), out stored) && stored != null;
             value = found ? (T)stored : default(T);
             return found;
+        }
+
+        private IConfigStorage FindStorage(out string section)
+        {
+            IConfigStorage storage = ConfigManager.FindStorage(_type, out section);
+            section = _section ?? section;
+            return storage;
         }
     }
 
