@@ -61,10 +61,9 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         {
             get
             {
-                // Callers get the raw registry value, not the resolved full path, and only when it
-                // passes the checks.
+                // Callers get the trimmed, resolved full path that passed the checks.
                 return IsCatalogFileSetAndValid()
-                    ? _precedenceCatalogFile
+                    ? Path.GetFullPath(_precedenceCatalogFile.Trim())
                     : string.Empty;
             }
         }

@@ -22,6 +22,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         private static List<Exception> _unreportedExceptions = new List<Exception>();
         private static List<string> _unreportedMitigation = new List<string>();     // Track removed symlinks
         private static List<string> _unreportedMessages = new List<string>();       // Track non-exception messages
+        private static readonly Dictionary<string, FileSystemWatcher> _rootWatchers = new Dictionary<string, FileSystemWatcher>();
 
         /// <summary>
         /// Each getter hands back a snapshot and clears the list, so every entry is reported
@@ -29,8 +30,13 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         /// </summary>
         public static Exception[] GetUnreportedExceptions()
         {
-            Exception[] exceptionList = _unreportedExceptions.ToArray();
-            _unreportedExceptions.Clear();
+            Exception[] exceptionList;
+            // The watcher thread adds to this list too, so every access takes its lock.
+            lock (_unreportedExceptions)
+            {
+                exceptionList = _unreportedExceptions.ToArray();
+                _unreportedExceptions.Clear();
+            }
             return exceptionList;
         }
 
@@ -144,7 +150,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                         {
                             // Recoverable failure - track it and continue
                             hasFailure = true;
-                            _unreportedExceptions.Add(ex);
+                            lock (_unreportedExceptions) { _unreportedExceptions.Add(ex); }
                         }
                     }
                 }
@@ -202,7 +208,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                     {
                         // Recoverable failure - track it and continue
                         hasFailure = true;
-                        _unreportedExceptions.Add(ex);
+                        lock (_unreportedExceptions) { _unreportedExceptions.Add(ex); }
                     }
                 }
             }
@@ -234,7 +240,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                     {
                         // Recoverable failure - track it and continue
                         hasFailure = true;
-                        _unreportedExceptions.Add(ex);
+                        lock (_unreportedExceptions) { _unreportedExceptions.Add(ex); }
                     }
                 }
 
@@ -244,18 +250,27 @@ namespace Torritix.Obviria.ServiceShell.Configuration
 
                 if (logger != null) { logger.Info("Enumerating sub-directories of " + dirInfo.FullName); }
 
-                foreach (DirectoryInfo subDirInfo in dirInfo.EnumerateDirectories())
+                try
                 {
-                    if (logger != null) { logger.Info("Securing the sub-directory " + subDirInfo.FullName); }
-                    // Children pass isRoot false, so they get no explicit rules of their own and
-                    // no watcher. Any child failure makes the whole call return false.
-                    hasFailure |= !SecureDirectoryTree(subDirInfo, false, takeOwnership, logger);
+                    foreach (DirectoryInfo subDirInfo in dirInfo.EnumerateDirectories())
+                    {
+                        if (logger != null) { logger.Info("Securing the sub-directory " + subDirInfo.FullName); }
+                        // Children pass isRoot false, so they get no explicit rules of their own and
+                        // no watcher. Any child failure makes the whole call return false.
+                        hasFailure |= !SecureDirectoryTree(subDirInfo, false, takeOwnership, logger);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (logger != null) { logger.Error(string.Format("Error while enumerating sub-directories of {0}: {1}", dirInfo.FullName, ex)); }
+                    hasFailure = true;
+                    lock (_unreportedExceptions) { _unreportedExceptions.Add(ex); }
                 }
             }
 
-            // The watcher is created for the root regardless of failures above, and each call
-            // creates another one.
-            if (isRoot)
+            // The watcher is created for an existing root regardless of failures above, and
+            // replaces the one an earlier call made for the same root.
+            if (isRoot && Directory.Exists(dirInfo.FullName))
             {
                 if (logger != null) logger.Info("Creating file watcher for " + dirInfo.FullName);
                 // IncludeSubdirectories makes links created anywhere below the root raise Created
@@ -271,6 +286,10 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                 rootWatcher.Created -= RootWatcher_Created;
                 rootWatcher.Created += RootWatcher_Created;
                 rootWatcher.EnableRaisingEvents = true;
+
+                FileSystemWatcher previousWatcher;
+                if (_rootWatchers.TryGetValue(dirInfo.FullName, out previousWatcher)) { previousWatcher.Dispose(); }
+                _rootWatchers[dirInfo.FullName] = rootWatcher;
             }
             
             // Return true if no failures occurred, false otherwise
@@ -295,7 +314,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                         // Directory links are deleted non-recursively, without the ACL change used
                         // during the initial scan.
                         di.Delete();
-                        _logger.Warn("An illegal symlink directory was created and has now been deleted - " + e.FullPath);
+                        _logger?.Warn("An illegal symlink directory was created and has now been deleted - " + e.FullPath);
 
                     }
                 }
@@ -363,7 +382,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                     }
                     catch (Exception ex)
                     {
-                        _unreportedExceptions.Add(ex);
+                        lock (_unreportedExceptions) { _unreportedExceptions.Add(ex); }
                         if (logger != null) { logger.Error(string.Format("Error while setting ACL for {0}: {1}", fileInfo.FullName, ex)); }
                     }
                 }
@@ -380,7 +399,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
             catch (Exception ex)
             {
                 if (logger != null) { logger.Error(string.Format("Error while checking symlink for {0}: {1}", fileInfo.FullName, ex)); }
-                _unreportedExceptions.Add(ex);
+                lock (_unreportedExceptions) { _unreportedExceptions.Add(ex); }
             }
 
             // Returning false on error means an unreadable file is treated as a regular one.
@@ -643,7 +662,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                 else
                 {
                     // Add other unanticipated exceptions to _unreportedExceptions
-                    _unreportedExceptions.Add(ex);
+                    lock (_unreportedExceptions) { _unreportedExceptions.Add(ex); }
                 }
             }
         }

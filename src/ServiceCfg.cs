@@ -374,14 +374,16 @@ namespace Torritix.Obviria.ServiceShell.Configuration
             {
                 get
                 {
-                    // Reading this property creates the scheduler folder as a side effect, so the
-                    // returned path's directory exists before the store file is opened.
+                    // Reading this property creates the scheduler folder, and the folder of the
+                    // returned path, as a side effect, so it exists before the store file is opened.
                     if (!Directory.Exists(SchedulerPath))
                         Directory.CreateDirectory(SchedulerPath);
 
                     // The default combines the configured SchedulerPath and file name, but a
                     // stored value for this key takes precedence over both.
-                    return _ConfigHandler.Get(Path.Combine(SchedulerPath, SchedulerStoreFileName));
+                    ConfigValue<string> storagePath = _ConfigHandler.Get(Path.Combine(SchedulerPath, SchedulerStoreFileName));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(storagePath)));
+                    return storagePath;
                 }
             }
 

@@ -281,7 +281,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration.Tests
                 MakeFile(catalog, 5 * 1024 * 1024);
                 store.File.Write("", "PrecedenceDemoMode", "  " + catalog + " ");
                 Assert.True(ServiceCfg.PrecedenceDemoMode.IsEnabled);
-                Assert.Equal("  " + catalog + " ", ServiceCfg.PrecedenceDemoMode.PrecedenceCatalogFile);
+                Assert.Equal(catalog, ServiceCfg.PrecedenceDemoMode.PrecedenceCatalogFile);
 
                 MakeFile(catalog, 5 * 1024 * 1024 + 1);
                 Assert.False(ServiceCfg.PrecedenceDemoMode.IsEnabled);
