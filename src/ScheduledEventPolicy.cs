@@ -14,9 +14,9 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         /// </summary>
         private static readonly HashSet<int> _BlockedEventIds = new HashSet<int>
         {
-            1,
-            2,
-            8,
+            (int)ScheduledEvents.AutoUpdate,
+            (int)ScheduledEvents.RemindMeLater,
+            (int)ScheduledEvents.DeferAutoUpdate,
         };
 
         /// <summary>
@@ -24,8 +24,8 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         /// </summary>
         private static readonly HashSet<int> _OobeDeferredEventIds = new HashSet<int>
         {
-            3,
-            1,
+            (int)ScheduledEvents.FirstScanAfterOOBE,
+            (int)ScheduledEvents.AutoUpdate,
         };
 
         /// <summary>
@@ -36,8 +36,8 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         /// <returns>True when the event must be deferred.</returns>
         public static bool IsBlockedByUserActivity(int eventId)
         {
-            // Only IDs 1, 2 and 8 are blocked; any other ID, including unknown ones, runs
-            // regardless of user activity.
+            // Only AutoUpdate, RemindMeLater and DeferAutoUpdate are blocked; any other ID,
+            // including unknown ones, runs regardless of user activity.
             return _BlockedEventIds.Contains(eventId);
         }
 
@@ -49,8 +49,8 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         /// <returns>True when the event must be deferred.</returns>
         public static bool IsDeferredDuringOobeQuietPeriod(int eventId)
         {
-            // Only IDs 3 and 1 are deferred. ID 1 is in both sets, so it waits for either
-            // condition. The two sets are checked independently.
+            // Only FirstScanAfterOOBE and AutoUpdate are deferred. AutoUpdate is in both sets, so
+            // it waits for either condition. The two sets are checked independently.
             return _OobeDeferredEventIds.Contains(eventId);
         }
     }
