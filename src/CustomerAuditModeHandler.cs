@@ -141,11 +141,12 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         {
             get
             {
-                // The cast throws if no completion timestamp is stored.
-                DateTime furthestTrigger = (DateTime)ServiceCfg.UpdateScheduler.OOBECompleteTimestamp;
+                // With no completion timestamp stored this reads DateTime.MinValue, which gives
+                // false.
+                DateTime oobeCompleteTimestamp = ServiceCfg.UpdateScheduler.OOBECompleteTimestamp;
                 // Local time on both sides; a clock change or a future timestamp makes elapsed
                 // negative, which still counts as quiet.
-                TimeSpan elapsed = DateTime.Now - furthestTrigger;
+                TimeSpan elapsed = DateTime.Now - oobeCompleteTimestamp;
                 return elapsed.TotalSeconds < POST_OOBE_QUIET_PERIOD_SECS;
             }
         }

@@ -21,7 +21,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
             get
             {
                 // Each read runs the full check again, including file I/O and error logging.
-                return IsInventoryFileSetAndValid() ? true : false;
+                return IsInventoryFileSetAndValid();
             }
         }
 
