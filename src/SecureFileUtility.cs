@@ -246,7 +246,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
 
                 // Files are handled only inside ordinary directories. A failure here is tracked in
                 // the lists but does not set hasFailure.
-                secureFiles(dirInfo, logger);
+                SecureFiles(dirInfo, logger);
 
                 if (logger != null) { logger.Info("Enumerating sub-directories of " + dirInfo.FullName); }
 
@@ -340,7 +340,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
             }
         }
 
-        private static void secureFiles(DirectoryInfo dirInfo, ILog logger)
+        private static void SecureFiles(DirectoryInfo dirInfo, ILog logger)
         {
             if (logger != null) { logger.Info("Securing files under directory " + dirInfo.FullName); }
 
@@ -441,7 +441,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                     try
                     {
                         directorySecurity.RemoveAccessRuleAll(ace);
-                        var check = directorySecurity.GetAccessRules(true, false, typeof(NTAccount));
+                        directorySecurity.GetAccessRules(true, false, typeof(NTAccount));
                     }
                     catch (Exception ex)
                     {
@@ -597,7 +597,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                         if ((currentRule.FileSystemRights & writeRightsToRemove) != 0)
                         {
                             // Calculate the updated FileSystemRights by removing write permissions
-                            var updatedRights = (FileSystemRights)((int)currentRule.FileSystemRights & ~(int)writeRightsToRemove);
+                            var updatedRights = currentRule.FileSystemRights & ~writeRightsToRemove;
 
                             // Log the removal of write permissions
                             if (logger != null) logger.Info($"Removing BUILTIN Users write bits from rule: {currentRule.FileSystemRights}");
@@ -828,14 +828,14 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         /// explicit allow ACEs, explicit allow object ACEs, then inherited ACEs.
         /// Used when the directory ACL is not in canonical order, so that it can be modified afterwards.
         /// </summary>
-        private static void CanonicalizeDacl(string DirPath, ILog logger = null)
+        private static void CanonicalizeDacl(string dirPath, ILog logger = null)
         {
             try
             {
-                DirectoryInfo direcotryInfo = new DirectoryInfo(DirPath);
-                DirectorySecurity aclDirectory = direcotryInfo.GetAccessControl(AccessControlSections.Access);
+                DirectoryInfo directoryInfo = new DirectoryInfo(dirPath);
+                DirectorySecurity aclDirectory = directoryInfo.GetAccessControl(AccessControlSections.Access);
 
-                if (string.IsNullOrWhiteSpace(DirPath))
+                if (string.IsNullOrWhiteSpace(dirPath))
                 {
                     throw new ArgumentNullException("Invalid directory path");
                 }
@@ -849,10 +849,10 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                 // can be reordered freely.
                 var sd = new RawSecurityDescriptor(aclDirectory.GetSecurityDescriptorSddlForm(AccessControlSections.Access));
                 var denyExplicitAces = new List<CommonAce>();
-                var denyInheritedAces = new List<CommonAce>();
+                var denyObjectAces = new List<CommonAce>();
                 var allowExplicitAces = new List<CommonAce>();
-                var allowInheritedAces = new List<CommonAce>();
-                var objectExplicitAces = new List<CommonAce>();
+                var inheritedAces = new List<CommonAce>();
+                var allowObjectAces = new List<CommonAce>();
 
                 // Each entry is cast to CommonAce. Any other ACE class throws here and ends in the
                 // catch below with nothing written.
@@ -861,7 +861,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                     // Explicit ACE order is already same.
                     if ((ace.AceFlags & AceFlags.Inherited) == AceFlags.Inherited)
                     {
-                        allowInheritedAces.Add(ace);
+                        inheritedAces.Add(ace);
                         continue;
                     }
                     switch (ace.AceType)
@@ -873,10 +873,10 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                             denyExplicitAces.Add(ace);
                             break;
                         case AceType.AccessAllowedObject:
-                            objectExplicitAces.Add(ace);
+                            allowObjectAces.Add(ace);
                             break;
                         case AceType.AccessDeniedObject:
-                            denyInheritedAces.Add(ace);
+                            denyObjectAces.Add(ace);
                             break;
                         // Types not listed are skipped, which makes the count check below fail.
                         default:
@@ -888,10 +888,10 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                 // allow-object, then inherited.
                 var newDacl = new RawAcl(sd.DiscretionaryAcl.Revision, sd.DiscretionaryAcl.Count);
                 denyExplicitAces.ForEach(x => { newDacl.InsertAce(aceIndex++, x); });
-                denyInheritedAces.ForEach(x => { newDacl.InsertAce(aceIndex++, x); });
+                denyObjectAces.ForEach(x => { newDacl.InsertAce(aceIndex++, x); });
                 allowExplicitAces.ForEach(x => { newDacl.InsertAce(aceIndex++, x); });
-                objectExplicitAces.ForEach(x => { newDacl.InsertAce(aceIndex++, x); });
-                allowInheritedAces.ForEach(x => { newDacl.InsertAce(aceIndex++, x); });
+                allowObjectAces.ForEach(x => { newDacl.InsertAce(aceIndex++, x); });
+                inheritedAces.ForEach(x => { newDacl.InsertAce(aceIndex++, x); });
 
                 // Writing a DACL with fewer ACEs would silently drop rights, so the directory is
                 // left unchanged when any ACE was skipped.
@@ -904,7 +904,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                 sd.DiscretionaryAcl = newDacl;
                 // Only the Access section is written back, so owner and group stay as they were.
                 aclDirectory.SetSecurityDescriptorSddlForm(sd.GetSddlForm(AccessControlSections.Access), AccessControlSections.Access);
-                direcotryInfo.SetAccessControl(aclDirectory);
+                directoryInfo.SetAccessControl(aclDirectory);
             }
             catch (Exception ex)
             {
